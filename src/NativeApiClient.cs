@@ -111,7 +111,7 @@ namespace Sellalix.Companion
             using var response = await _http.SendAsync(request, cancellationToken).ConfigureAwait(false);
             // The body is read before the status check, so an error response can supply its
             // message.
-            var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+            var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
                 throw new SellalixApiException((int)response.StatusCode, ExtractErrorMessage(body, (int)response.StatusCode));
