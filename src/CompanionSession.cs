@@ -3,14 +3,16 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 
 namespace Sellalix.Companion
 {
     /// <summary>
-    /// Signs in through NativeApiClient with this PC's device key and keeps the session token.
-    /// Server refusals reach the caller as SellalixApiException.
+    /// Signs in through NativeApiClient with this PC's device key, then keeps the lease with signed
+    /// heartbeats. Server refusals reach the caller as SellalixApiException. The awaits keep the
+    /// caller's context, so in the program all of this state is touched on the UI thread only.
     /// </summary>
     internal sealed class CompanionSession
     {
@@ -19,6 +21,7 @@ namespace Sellalix.Companion
         // A named key container in the user's key store, so the device key pair persists across runs.
         private readonly RSACryptoServiceProvider _deviceKey = new(2048, new CspParameters { KeyContainerName = "Sellalix.Companion.Device" });
         private string? _token;
+        private CancellationTokenSource? _beats;
 
         public CompanionSession(NativeApiClient api) { _api = api; }
 
@@ -27,9 +30,83 @@ namespace Sellalix.Companion
             var challenge = await _api.RequestChallengeAsync(identity, password, Environment.MachineName, HwidHash(),
                 PublicKeyPem(), rememberMe);
             var login = await _api.RequestLoginAsync(challenge.ChallengeId!, Sign(challenge.Nonce!));
-            _token = login.Token;
+            Run(login.Token!, login);
             if (rememberMe) new RememberedSession { Identity = identity, Token = login.Token!, ExpiresAt = login.SessionExpiresAt }.Save();
             else RememberedSession.Delete();
+        }
+
+        /// <summary>One heartbeat with a remembered token. The session runs on it only if the server accepts.</summary>
+        public async Task<bool> ResumeAsync(RememberedSession saved)
+        {
+            try { await BeatAsync(saved.Token, CancellationToken.None); }
+            catch (Exception) { return false; }
+            // The remembered sign-in keeps no timing, so LoginResponse's defaults apply.
+            Run(saved.Token, new LoginResponse());
+            return true;
+        }
+
+        /// <summary>Ends the session and forgets the remembered sign-in, whatever the server answers.</summary>
+        public async Task LogoutAsync()
+        {
+            var token = _token;
+            Stop();
+            RememberedSession.Delete();
+            if (token == null) return;
+            var (timestamp, nonce, signature) = Signed();
+            try { await _api.RequestLogoutAsync(token, timestamp, nonce, signature); }
+            catch (Exception) { }
+        }
+
+        /// <summary>Stops the heartbeats and drops the token.</summary>
+        public void Stop()
+        {
+            _beats?.Cancel();
+            _beats = null;
+            _token = null;
+        }
+
+        private void Run(string token, LoginResponse timing)
+        {
+            Stop();
+            _token = token;
+            _beats = new CancellationTokenSource();
+            _ = KeepLeaseAsync(token, timing, _beats);
+        }
+
+        private async Task KeepLeaseAsync(string token, LoginResponse timing, CancellationTokenSource beats)
+        {
+            var lastAccepted = DateTime.UtcNow;
+            while (!beats.IsCancellationRequested)
+            {
+                try
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(timing.HeartbeatIntervalSeconds), beats.Token);
+                    await BeatAsync(token, beats.Token);
+                    lastAccepted = DateTime.UtcNow;
+                }
+                catch (Exception error) when (!beats.IsCancellationRequested)
+                {
+                    // A refusal ends the session at once. Other failures are tried again at the next
+                    // beat, until the lease has run out since the last accepted one.
+                    if (error is SellalixApiException || DateTime.UtcNow - lastAccepted >= TimeSpan.FromSeconds(timing.LeaseSeconds)) Stop();
+                }
+            }
+        }
+
+        private Task BeatAsync(string token, CancellationToken cancellationToken)
+        {
+            var (timestamp, nonce, signature) = Signed();
+            return _api.RequestHeartbeatAsync(token, timestamp, nonce, signature, cancellationToken);
+        }
+
+        /// <summary>The current Unix time and a fresh random nonce, with the device key's signature over both.</summary>
+        private (long, string, string) Signed()
+        {
+            var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            var bytes = new byte[16];
+            using (var random = RandomNumberGenerator.Create()) random.GetBytes(bytes);
+            var nonce = Convert.ToBase64String(bytes);
+            return (timestamp, nonce, Sign(timestamp + "." + nonce));
         }
 
         private string Sign(string text)

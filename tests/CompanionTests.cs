@@ -57,7 +57,12 @@ namespace Sellalix.Companion.Tests
             RememberedSession.Delete();
         }
 
-        private LoginForm NewLoginForm() => new(new CompanionSession(new NativeApiClient(_origin)), new TrustConfig(_origin));
+        private CompanionSession NewSession() => new(new NativeApiClient(_origin));
+
+        private LoginForm NewLoginForm(CompanionSession? session = null) => new(session ?? NewSession(), new TrustConfig(_origin));
+
+        private static void Remember(TimeSpan expiresIn)
+            => new RememberedSession { Identity = "player", Token = "t", ExpiresAt = DateTimeOffset.UtcNow.Add(expiresIn).ToString("o") }.Save();
 
         private static T Field<T>(LoginForm form, string name)
             => (T)typeof(LoginForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
@@ -94,7 +99,7 @@ namespace Sellalix.Companion.Tests
         [Fact]
         public void RememberedIdentityFillsFormAndTicksBox()
         {
-            new RememberedSession { Identity = "player", Token = "t", ExpiresAt = DateTimeOffset.UtcNow.AddDays(1).ToString("o") }.Save();
+            Remember(TimeSpan.FromDays(1));
             using var form = NewLoginForm();
             Assert.Equal("player", Field<TextBox>(form, "_identity").Text);
             Assert.True(Field<CheckBox>(form, "_remember").Checked);
@@ -104,7 +109,20 @@ namespace Sellalix.Companion.Tests
         [Fact]
         public void ExpiredRememberedSignInIsNotLoaded()
         {
-            new RememberedSession { Identity = "player", Token = "t", ExpiresAt = DateTimeOffset.UtcNow.AddMinutes(-1).ToString("o") }.Save();
+            Remember(TimeSpan.FromMinutes(-1));
+            Assert.Null(RememberedSession.Load());
+        }
+
+        [Fact]
+        public async Task RefusedResumeShowsWindowAndSignOutStillForgetsSignIn()
+        {
+            Remember(TimeSpan.FromDays(1));
+            var session = NewSession();
+            using var form = NewLoginForm(session);
+            await Program.StartAsync(session, form);
+            Assert.True(form.Visible);
+            Assert.Equal(new[] { "/api/client/heartbeat" }, _requests);
+            await session.LogoutAsync();
             Assert.Null(RememberedSession.Load());
         }
 
